@@ -468,3 +468,14 @@ sealed class EsiSqliteCache
         command.ExecuteNonQuery();
     }
 }
+
+/// <summary>
+/// A resolved id: Category is ESI's kind of thing named, such as "station" or "inventory_type".
+/// </summary>
+sealed record EsiName(string Category, long Id, string Name);
+
+sealed record EsiTypeDetail(int TypeId, string Name, int GroupId);
+
+sealed record EsiSystemDetail(int SystemId, string Name, double SecurityStatus);
+
+sealed record EsiGroupDetail(int GroupId, string Name, int CategoryId);

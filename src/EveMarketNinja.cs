@@ -29,8 +29,6 @@ public sealed record MarketRoute(
     DateTimeOffset? LastUpdated = null,
     string IconFilePath = "");
 
-public sealed record MarketItemSearchResult(int TypeId, string Name);
-
 /// <summary>
 /// Values are kept as passed, with no check that CurrentSpread matches the two prices.
 /// </summary>

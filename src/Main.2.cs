@@ -6,33 +6,6 @@ using System.IO;
 public partial class Main : Control
 {
 	private readonly List<MeshInstance3D> _fireflyNodes = new();
-	private readonly Color _cyan = new(0.24f, 0.92f, 1f, 1f);
-	private readonly Color _gold = new(1f, 0.66f, 0.16f, 1f);
-	private SubViewportContainer _holoContainer;
-	private SubViewport _holoViewport;
-	private Node3D _holoRoot;
-	private Control _scannerLayer;
-	private Label _corporateHeaderLabel;
-	private Label _classifiedHeaderLabel;
-	private Label _scannerCorporateHeaderLabel;
-	private Label _scannerClassifiedHeaderLabel;
-	private Label _searchCorporateHeaderLabel;
-	private Label _searchClassifiedHeaderLabel;
-	private Label _modeLabel;
-	private Label _statusLabel;
-	private MarketStatusReadout _marketStatusReadout;
-	private MarketStatusReadout _marketCycleReadout;
-	private Control _corporateHeaderStrip;
-	private Control _classifiedHeaderStrip;
-	private Control _scannerCorporateHeaderStrip;
-	private Control _scannerClassifiedHeaderStrip;
-	private Control _searchCorporateHeaderStrip;
-	private Control _searchClassifiedHeaderStrip;
-	private Control _centerLogoClip;
-	private TextureRect _centerLogo;
-	private TextureRect _allianceMark;
-	private TextureRect _corpMark;
-	private double _time;
 
 	private static string[] HelpTextBlocks()
 	{
@@ -165,9 +138,6 @@ public partial class Main : Control
 			"The tool is designed for market intelligence, not financial guarantees."
 		};
 	}
-
-	private const float PlacementGridStep = 50f;
-	private const string FallbackUpdateDownloadUrl = "https://nebula-forge.example";
 
 	private void BuildFrameAssets(Control parent)
 	{
@@ -310,7 +280,7 @@ public partial class Main : Control
 		var icon = ResourceLoader.Load<Texture2D>("res://assets/branding/app_icon.png")?.GetImage();
 		if (icon is not null)
 		{
-			DisplayServer.WindowSetIcon(icon);
+			DisplayServer.SetIcon(icon);
 		}
 
 		DisplayServer.WindowSetSize(new Vector2I(1120, 640));

@@ -46,7 +46,7 @@ public partial class Main
     page.AddChild(PanelLabel("MINIMUM PROFIT TO REPORT","FilterMinimumProfitLabel",_cyan));
     // The default minimum profit is the text "1,000,000" with group separators, so whatever parses
     // this field has to accept commas.
-    _minimumProfitInput=new LineEdit{Name="MinimumProfitInput",Text="1,000,000",PlaceholderText="ISK",Alignment=HorizontalAlignment.Right,SelectAllOnFocus=true,MouseDefaultCursorShape=Control.CursorShape.IBeam};
+    _minimumProfitInput=new LineEdit{Name="MinimumProfitInput",Text="1,000,000",PlaceholderText="ISK",Alignment=HorizontalAlignment.Right,SelectAllOnFocus=true,MouseDefaultCursorShape=Control.CursorShape.Ibeam};
     _minimumProfitInput.AddThemeStyleboxOverride("normal",PanelBox(new Color(.010f,.017f,.019f,.96f),new Color(_gold,.34f)));
     _minimumProfitInput.AddThemeStyleboxOverride("focus",PanelBox(new Color(.018f,.030f,.033f,.98f),new Color(_cyan,.7f)));
     _minimumProfitInput.AddThemeColorOverride("font_color",_paper);
@@ -138,7 +138,7 @@ public partial class Main
       Name="MarketItemSearchInput",
       PlaceholderText="",
       ClearButtonEnabled=true,
-      MouseDefaultCursorShape=Control.CursorShape.IBeam,
+      MouseDefaultCursorShape=Control.CursorShape.Ibeam,
       MouseFilter=Control.MouseFilterEnum.Stop,
       FocusMode=Control.FocusModeEnum.Click
     };

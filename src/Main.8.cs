@@ -13,7 +13,7 @@ public partial class Main : Control
 	/// <summary>
 	/// One shared client for update downloads; requests taking over 12 seconds fail with a timeout.
 	/// </summary>
-	private static readonly HttpClient UpdateHttp = new()
+	private static readonly System.Net.Http.HttpClient UpdateHttp = new()
 	{
 		Timeout = TimeSpan.FromSeconds(12)
 	};

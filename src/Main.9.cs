@@ -9,9 +9,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
-using EveMarketNinja.Services;
 using Microsoft.Data.Sqlite;
-using EveMarketNinja.Logging;
 
 public partial class Main : Control
 {

@@ -18,14 +18,13 @@ public partial class Main : Control
     private const float PlacementGridStep = 50f;
     private const string LayoutConfigPath = "user://layout_overrides.cfg";
     private const string AppVersion = "0.1.2";
-    private const string UpdateManifestUrl = "https://northwindlabs.example/eve-market-ninja/version.json";
+    private readonly string UpdateManifestUrl = System.Environment.GetEnvironmentVariable("UPDATE_MANIFEST_URL") ?? "https://northwindlabs.example/eve-market-ninja/version.json";
     private const string FallbackUpdateDownloadUrl = "https://northwindlabs.example";
     private const string UpdateConsentPath = "user://update_consent.cfg";
 
-    private readonly List<Button> _glowButtons;
-    private readonly List<Control> _assetButtons;
-    private readonly List<MeshInstance3D> _fireflyNodes;
-    private readonly Dictionary<string, Rect2> _layoutOverrides;
+    private readonly List<Button> _glowButtons = new();
+    private readonly List<Control> _assetButtons = new();
+    private readonly Dictionary<string, Rect2> _layoutOverrides = new();
     private readonly Color _cyan = new Color("#00f5ff");
     private readonly Color _gold = new Color("#f6b73c");
     private readonly Color _paper = new Color("#dfe6e0");
@@ -40,7 +39,7 @@ public partial class Main : Control
         "SYS-WARN"
     };
 
-    private List<MarketRoute> _marketRoutes;
+    private List<MarketRoute> _marketRoutes = new();
     private SubViewportContainer _holoContainer;
     private SubViewport _holoViewport;
     private Node3D _holoRoot;
@@ -82,7 +81,7 @@ public partial class Main : Control
     private SearchPriceTrendGraph _searchPriceTrendGraph;
     private OptionButton _historyHubSelector;
     private RecentSearchesPanel _recentSearchesPanel;
-    private readonly List<string> _recentItemSearches;
+    private readonly List<string> _recentItemSearches = new();
     private Control _corporateHeaderStrip;
     private Control _classifiedHeaderStrip;
     private Control _scannerCorporateHeaderStrip;
@@ -100,21 +99,36 @@ public partial class Main : Control
     private Label _updateConsentMessageLabel;
     private AboutTextRain _aboutTextRain;
     private AboutTextRain _helpTextRain;
-    private string _availableUpdateUrl;
+    private string _availableUpdateUrl = "";
     private PlacementGridOverlay _placementGrid;
     private Label _layoutEditHud;
     private Control _layoutDragTarget;
-    private Vector2 _layoutDragOffset;
-    private bool _layoutEditMode;
+    private Vector2 _layoutDragOffset = Vector2.Zero;
+    /// <summary>
+    /// While layout edit mode is on, a dragged control is tracked with its grab offset so it keeps
+    /// its position relative to the cursor.
+    /// </summary>
+    private bool _layoutEditMode = false;
+    
+    /// <summary>
+    /// Running flags mark work in progress so the same kind of job is not started twice at once.
+    /// </summary>
     private bool _scanRunning;
     private bool _scanHasCompleted;
     private int _lastCompletedScanCount;
     private DateTimeOffset? _scanCooldownUntil;
     private readonly object _scanStateLock = new object();
+    /// <summary>
+    /// Pending fields hold results produced off the main thread; they are kept here so node updates
+    /// can be applied later on the main thread.
+    /// </summary>
     private string _pendingMarketStatus;
     private List<MarketRoute> _pendingScanResults;
     private string _pendingScanError;
-    private double _pendingScanThreshold;
+    /// <summary>
+    /// Minimum profit applied to a scan; starts at 100000 until the user enters another value.
+    /// </summary>
+    private double _pendingScanThreshold = 100000.0;
     private bool _tickerRefreshRunning;
     private DateTimeOffset _nextTickerRefresh;
     private string _pendingTickerMessage;
@@ -125,15 +139,26 @@ public partial class Main : Control
     private bool _autoUpdateRunning;
     private string _pendingUpdateStatus;
     private bool _itemSearchRunning;
+    /// <summary>
+    /// Suggestion results are tagged with a request id, and only the pending id matching the latest
+    /// request should be shown, so slower earlier lookups cannot overwrite newer ones.
+    /// </summary>
     private int _suggestionRequestId;
     private MarketItemSearchResponse _pendingItemSearchResponse;
     private IReadOnlyList<MarketItemSearchResult> _pendingSearchSuggestions;
     private int _pendingSearchSuggestionRequestId;
     private string _pendingBuyOrderError;
     private bool _historySearchRunning;
+    /// <summary>
+    /// Same pattern as the suggestion ids: history requests are numbered so stale price history
+    /// results can be told apart from the current selection.
+    /// </summary>
     private int _historyRequestId;
     private int _pendingHistoryRequestId;
-    private int _selectedHistoryRegionId;
+    /// <summary>
+    /// History defaults to the Forge region until the hub selector picks another.
+    /// </summary>
+    private int _selectedHistoryRegionId = EsiMarketScanner.FORGE_REGION_ID;
     private MarketBuyOrderResult _selectedSearchOrder;
     private IReadOnlyList<MarketHistoryPoint> _pendingHistoryPoints;
     private string _pendingHistoryError;
@@ -141,6 +166,9 @@ public partial class Main : Control
     private double _time;
     private double _startupSplashElapsed;
     private double _shutdownSplashElapsed;
+    /// <summary>
+    /// Set once shutdown begins, so the shutdown splash runs only once.
+    /// </summary>
     private bool _shutdownInProgress;
 
     public override void _Ready()
@@ -154,6 +182,8 @@ public partial class Main : Control
         ConfigureWindow();
         // Stop makes the root receive mouse events so the title-bar drag in _GuiInput works.
         MouseFilter = MouseFilterEnum.Stop;
+        // Click focus lets the root take keys once its background is clicked, so G reaches _GuiInput.
+        FocusMode = FocusModeEnum.Click;
         BuildInterface();
         // Runs after BuildInterface because it shows a layer that must already exist.
         ShowUpdateConsentIfNeeded();
@@ -395,6 +425,17 @@ public partial class Main : Control
 
     private void BuildPlacementGrid()
     {
+        // The debug grid sits above every layer and ignores the mouse; it starts hidden unless
+        // PlacementGridEnabled is set, and the G key toggles it.
+        _placementGrid = new PlacementGridOverlay(PlacementGridStep)
+        {
+            Name = "PlacementGrid",
+            Visible = PlacementGridEnabled,
+            MouseFilter = MouseFilterEnum.Ignore,
+            ZIndex = 990
+        };
+        _placementGrid.SetAnchorsPreset(LayoutPreset.FullRect);
+        AddChild(_placementGrid);
     }
     private void BuildUpdateLayer()
     {
