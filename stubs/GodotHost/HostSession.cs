@@ -108,27 +108,34 @@ public sealed class HostSession
         var screen = new StringBuilder();
         foreach (var item in VisibleItems(Tree.Root))
         {
-            var parts = new List<string>();
-            var text = item switch
+            var line = Describe(item);
+            if (line.Length > 0)
             {
-                Label label => label.Text,
-                Button button => button.Text,
-                LineEdit edit => edit.Text.Length > 0 ? edit.Text : edit.PlaceholderText,
-                _ => ""
-            };
-            if (!string.IsNullOrWhiteSpace(text))
-            {
-                parts.Add(text.Replace("\n", " / "));
-            }
-
-            parts.AddRange(DrawnLines(item.DrawnStrings));
-            if (parts.Count > 0)
-            {
-                screen.AppendLine($"{item.Name}: {string.Join(" | ", parts)}");
+                screen.AppendLine($"{item.Name}: {line}");
             }
         }
 
         return screen.ToString();
+    }
+
+    /// <summary>A node's own text and the lines it drew, as the screen shows them.</summary>
+    public static string Describe(CanvasItem item)
+    {
+        var parts = new List<string>();
+        var text = item switch
+        {
+            Label label => label.Text,
+            Button button => button.Text,
+            LineEdit edit => edit.Text.Length > 0 ? edit.Text : edit.PlaceholderText,
+            _ => ""
+        };
+        if (!string.IsNullOrWhiteSpace(text))
+        {
+            parts.Add(text.Replace("\n", " / "));
+        }
+
+        parts.AddRange(DrawnLines(item.DrawnStrings));
+        return string.Join(" | ", parts);
     }
 
     /// <summary>
