@@ -56,7 +56,7 @@ sealed class TestApp
         var clock = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "timed out on this screen:\n" + Session.Screen());
             Session.Step(0.02);
             Thread.Sleep(5);
         }
