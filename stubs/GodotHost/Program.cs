@@ -1,6 +1,6 @@
 // The start: runs the market tool on the Godot stand-in in real time, 30 frames a second, and
-// takes one input command a line from standard input (see README). It ends when Main quits or
-// the input ends.
+// takes one input command a line from standard input (see README), at most one a frame. It ends
+// when Main quits or the input ends.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -36,11 +36,8 @@ while (!session.Ended)
         {
             Console.Write(session.Run(command) is { Length: > 0 } output ? output.TrimEnd() + "\n" : "");
         }
-
-        continue;
     }
-
-    if (commands.IsCompleted && clock.Elapsed.TotalSeconds >= waitUntil)
+    else if (commands.IsCompleted && clock.Elapsed.TotalSeconds >= waitUntil)
     {
         break;
     }
