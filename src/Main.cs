@@ -12,7 +12,7 @@ using Microsoft.Data.Sqlite;
 public partial class Main : Control
 {
     /// <summary>
-    /// When false the placement grid is meant to stay hidden.
+    /// When false the placement grid starts hidden; the G key still toggles it.
     /// </summary>
     private const bool PlacementGridEnabled = false;
     private const float PlacementGridStep = 50f;
@@ -109,7 +109,7 @@ public partial class Main : Control
     /// its position relative to the cursor.
     /// </summary>
     private bool _layoutEditMode = false;
-    
+
     /// <summary>
     /// Running flags mark work in progress so the same kind of job is not started twice at once.
     /// </summary>

@@ -92,6 +92,8 @@ public class SearchTests
         app.Run("click RecentSearchesPanel 60 36");
         app.Until(() => app.Drawn("SelectedSearchItemPanel").StartsWith("Tritanium"));
         Assert.Equal("Tritanium", app.Node<LineEdit>("MarketItemSearchInput").Text);
+        app.Frames(0.25);
+        Assert.Equal("◇ | Tritanium | ◇ | Megacyte", app.Drawn("RecentSearchesPanel"));
     }
 
     [Fact]
