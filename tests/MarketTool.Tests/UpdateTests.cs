@@ -24,13 +24,6 @@ public class UpdateTests
         return app;
     }
 
-    /// <summary>Gives the update check time to answer, then runs a frame to apply it.</summary>
-    private static void LetTheCheckFinish(TestApp app)
-    {
-        Thread.Sleep(1500);
-        app.Frames(0.25);
-    }
-
     [Fact]
     public void ConsentIsAskedOnceAndSaved()
     {
@@ -82,8 +75,15 @@ public class UpdateTests
     {
         using var site = UpdateSite($$"""{ "version": "{{version}}" }""");
         var app = ManualModeApp(site);
-        LetTheCheckFinish(app);
-        Assert.Equal(offered, app.Visible("UpdateLayer"));
+        if (offered)
+        {
+            app.Until(() => app.Visible("UpdateLayer"));
+            return;
+        }
+
+        Thread.Sleep(1500);
+        app.Frames(0.25);
+        Assert.False(app.Visible("UpdateLayer"));
     }
 
     [Theory]
