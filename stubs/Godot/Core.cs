@@ -25,9 +25,7 @@ namespace Godot
 
         public static Vector2 operator +(Vector2 left, Vector2 right) => new(left.X + right.X, left.Y + right.Y);
         public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
-        public static Vector2 operator -(Vector2 vec) => new(-vec.X, -vec.Y);
         public static Vector2 operator *(Vector2 vec, float scale) => new(vec.X * scale, vec.Y * scale);
-        public static Vector2 operator *(float scale, Vector2 vec) => new(vec.X * scale, vec.Y * scale);
         public static Vector2 operator /(Vector2 vec, float divisor) => new(vec.X / divisor, vec.Y / divisor);
         public static bool operator ==(Vector2 left, Vector2 right) => left.Equals(right);
         public static bool operator !=(Vector2 left, Vector2 right) => !left.Equals(right);
@@ -35,7 +33,6 @@ namespace Godot
         public bool Equals(Vector2 other) => X == other.X && Y == other.Y;
         public override bool Equals(object obj) => obj is Vector2 other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(X, Y);
-        public override string ToString() => $"({X}, {Y})";
     }
 
     public struct Vector2I
@@ -52,8 +49,6 @@ namespace Godot
         public static Vector2I operator +(Vector2I left, Vector2I right) => new(left.X + right.X, left.Y + right.Y);
         public static Vector2I operator -(Vector2I left, Vector2I right) => new(left.X - right.X, left.Y - right.Y);
         public static Vector2I operator /(Vector2I vec, int divisor) => new(vec.X / divisor, vec.Y / divisor);
-        public static implicit operator Vector2(Vector2I vec) => new(vec.X, vec.Y);
-        public override string ToString() => $"({X}, {Y})";
     }
 
     public struct Vector3
@@ -94,8 +89,6 @@ namespace Godot
 
         public bool HasPoint(Vector2 point) =>
             point.X >= Position.X && point.Y >= Position.Y && point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
-
-        public override string ToString() => $"[P: {Position}, S: {Size}]";
     }
 
     public struct Rect2I
@@ -229,10 +222,7 @@ namespace Godot
     {
         public ScriptPathAttribute(string path)
         {
-            Path = path;
         }
-
-        public string Path { get; }
     }
 
     public enum Error : long
@@ -240,7 +230,6 @@ namespace Godot
         Ok = 0,
         Failed = 1,
         FileNotFound = 7,
-        FileCantOpen = 12,
         ParseError = 43
     }
 
@@ -263,8 +252,7 @@ namespace Godot
     public enum MouseButton : long
     {
         None = 0,
-        Left = 1,
-        Right = 2
+        Left = 1
     }
 
     public enum Key : long

@@ -517,8 +517,6 @@ namespace Godot
             }
         }
 
-        public bool HasFocus() => GetTree()?.Root.GuiGetFocusOwner() == this;
-
         public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
         {
         }
