@@ -12,9 +12,6 @@ namespace Godot
         /// <summary>Stand-in only: every URL given to ShellOpen.</summary>
         public static List<string> OpenedUrls { get; } = new();
 
-        /// <summary>Stand-in only: every command line given to CreateProcess.</summary>
-        public static List<string> CreatedProcesses { get; } = new();
-
         public static Error ShellOpen(string uri)
         {
             OpenedUrls.Add(uri);
@@ -25,9 +22,7 @@ namespace Godot
         /// <summary>Prints the command line and starts nothing.</summary>
         public static int CreateProcess(string path, string[] arguments, bool openConsole = false)
         {
-            var commandLine = path + " " + string.Join(" ", arguments);
-            CreatedProcesses.Add(commandLine);
-            Console.WriteLine($"[create-process] {commandLine}");
+            Console.WriteLine($"[create-process] {path} {string.Join(" ", arguments)}");
             return 0;
         }
 
