@@ -470,7 +470,7 @@ sealed class EsiSqliteCache
 }
 
 /// <summary>
-/// A resolved id: Category is ESI's kind of thing named, such as "station" or "inventory_type".
+/// A resolved id with the category ESI gives it, such as "station" or "inventory_type".
 /// </summary>
 sealed record EsiName(string Category, long Id, string Name);
 
