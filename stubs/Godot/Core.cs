@@ -1,7 +1,6 @@
 // Stand-in for the Godot 4 engine (GodotSharp 4.4.1 API): value types, names, variants and enums
 // that src/ uses, with the real names and signatures and plain behaviour. Not the engine.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 
@@ -214,7 +213,6 @@ namespace Godot
         public bool AsBool() => _value is bool value ? value : Convert.ToBoolean(_value ?? false, CultureInfo.InvariantCulture);
         public int AsInt32() => Convert.ToInt32(_value ?? 0, CultureInfo.InvariantCulture);
         public string AsString() => Convert.ToString(_value, CultureInfo.InvariantCulture) ?? "";
-        public override string ToString() => AsString();
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -270,7 +268,7 @@ namespace Godot
 
 namespace Godot.Collections
 {
-    public sealed class Array<T> : IEnumerable<T>
+    public sealed class Array<T>
     {
         private readonly List<T> _items;
 
@@ -279,10 +277,6 @@ namespace Godot.Collections
             _items = new List<T>(items);
         }
 
-        public int Count => _items.Count;
-        public T this[int index] => _items[index];
-
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -9,7 +9,7 @@ using Godot.Collections;
 
 namespace Godot
 {
-    public partial class GodotObject : IDisposable
+    public partial class GodotObject
     {
         /// <summary>Calls queued from any thread, run on the main thread at the start of the next frame.</summary>
         internal static readonly ConcurrentQueue<Action> DeferredCalls = new();
@@ -32,10 +32,6 @@ namespace Godot
             var values = parameters.Select((parameter, index) => index < args.Length ? Convert.ChangeType(args[index].Obj, parameter.ParameterType) : parameter.DefaultValue).ToArray();
             DeferredCalls.Enqueue(() => target.Invoke(this, values));
             return default;
-        }
-
-        public void Dispose()
-        {
         }
     }
 

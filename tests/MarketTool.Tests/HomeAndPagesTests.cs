@@ -31,9 +31,9 @@ public class HomeAndPagesTests
         app.Frames(0.25);
         Assert.Contains("AboutTextRain: Decrypting | ENTER // CONTINUE DECRYPTION", app.Session.Screen());
 
-        app.Run("key Space", "click AboutTextRain");
+        app.Run("key Enter", "click AboutTextRain");
         app.Frames(0.25);
-        Assert.Contains("EVE Market Ninja is KSS-classified", app.Session.Screen());
+        Assert.Contains("is KSS-classified market PvP intelligence", app.Session.Screen());
 
         for (var block = 2; block < 8; block++)
         {

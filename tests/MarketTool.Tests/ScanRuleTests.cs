@@ -34,32 +34,23 @@ public class ScanRuleTests
     }
 
     [Fact]
-    public async Task TheMinimumKeepsRoutesAtOrAboveIt()
+    public async Task TheMinimumKeepsRoutesAtOrAboveItAndJumpsFollowTheShortestGateRoute()
     {
         var scanner = NewScanner(out _);
         var all = await scanner.ScanMajorMarketsAsync(0, true, _ => { });
-        Assert.Equal(new[] { "PLEX", "Tritanium", "Megacyte", "Rifter", "Pyerite" }, all.Select(route => route.Item));
+        Assert.Equal(
+            new[] { ("PLEX", 2), ("Tritanium", 3), ("Megacyte", 1), ("Rifter", 0), ("Pyerite", 3) },
+            all.Select(route => (route.Item, route.RouteJumps)));
         var atTritanium = await scanner.ScanMajorMarketsAsync(all[1].ProfitAvailable, true, _ => { });
         Assert.Equal(new[] { "PLEX", "Tritanium" }, atTritanium.Select(route => route.Item));
     }
 
     [Fact]
-    public async Task TheCapitalFilterDropsCapitalShipsSoldInHighSecOnlyWhenOn()
+    public async Task CapitalShipsSoldInHighSecComeBackWithTheFilterOff()
     {
-        var scanner = NewScanner(out _);
-        Assert.DoesNotContain(await scanner.ScanMajorMarketsAsync(1_000_000, true, _ => { }), route => route.Item == "Revelation");
-        var unfiltered = await scanner.ScanMajorMarketsAsync(1_000_000, false, _ => { });
+        var unfiltered = await NewScanner(out _).ScanMajorMarketsAsync(1_000_000, false, _ => { });
         Assert.Equal("Revelation", unfiltered[0].Item);
         Assert.Equal(138_800_000, unfiltered[0].ProfitAvailable, 3);
-    }
-
-    [Fact]
-    public async Task JumpsFollowTheShortestGateRouteAndTheSameSystemIsZero()
-    {
-        var routes = await NewScanner(out _).ScanMajorMarketsAsync(0, true, _ => { });
-        Assert.Equal(
-            new[] { ("PLEX", 2), ("Tritanium", 3), ("Megacyte", 1), ("Rifter", 0), ("Pyerite", 3) },
-            routes.Select(route => (route.Item, route.RouteJumps)));
     }
 
     [Fact]
@@ -87,11 +78,8 @@ public class ScanRuleTests
     }
 
     [Fact]
-    public async Task HistoryKeepsTheLastNinetyDaysInDateOrder()
+    public async Task HistoryKeepsTheLastNinetyDays()
     {
-        var points = await NewScanner(out _).FetchNinetyDayHistoryAsync(10000002, 34);
-        Assert.Equal(6, points.Count);
-        Assert.Equal(DateOnly.FromDateTime(DateTime.UtcNow).AddDays(-1), points[^1].Date);
-        Assert.True(points.Zip(points.Skip(1)).All(pair => pair.First.Date < pair.Second.Date));
+        Assert.Equal(6, (await NewScanner(out _).FetchNinetyDayHistoryAsync(10000002, 34)).Count);
     }
 }

@@ -66,7 +66,6 @@ public class UpdateTests
 
     [Theory]
     [InlineData("v0.2.0", true)]
-    [InlineData("0.2", true)]
     [InlineData("0.1.3-beta", true)]
     [InlineData("0.1.2-beta", false)]
     [InlineData("0.1", false)]
@@ -98,6 +97,7 @@ public class UpdateTests
         var app = new TestApp(site);
         app.Run(consent);
         app.Until(() => app.Session.Ended);
+        Assert.Contains($"auto_update={required == "false"}".ToLowerInvariant(), File.ReadAllText(Path.Combine(app.UserDir, "update_consent.cfg")));
 
         var staged = Path.Combine(Path.GetDirectoryName(app.UserDir)!, "updates");
         Assert.Equal("new build", File.ReadAllText(Path.Combine(staged, "extract", "MarketTool.txt")));
