@@ -152,7 +152,7 @@ public partial class AboutTextRain : Control
         var maxWidth = Math.Max(120f, Size.X - 72f);
         // Bold markers are stripped before wrapping and layout, so they are never drawn. Headings
         // are found by position or a trailing colon instead.
-        var lines = WrapText(font, CurrentText().Replace("**", ""), 14, maxWidth);
+        var lines = WrapText(font, CurrentText().Replace("**", ""), 14, 18, maxWidth);
         var blockHeight = lines.Count * 18f;
         var x0 = 36f;
         // The text block is centred slightly above the middle (0.48), and never starts closer than
@@ -172,8 +172,8 @@ public partial class AboutTextRain : Control
                 var ch = line[i];
                 var charText = ch.ToString();
                 var charWidth = font.GetStringSize(charText, HorizontalAlignment.Left, -1, fontSize).X;
-                // Characters that would pass the right margin are dropped rather than wrapped. The
-                // first line's larger 18pt size can overflow width that was measured at 14pt.
+                // Characters that would pass the right margin are dropped rather than wrapped. Each
+                // line was wrapped at the size it is drawn, so only a word wider than a line is cut.
                 if (x + charWidth > Size.X - 30f) break;
                 // Whitespace advances the pen but makes no glyph, so globalIndex, and with it the
                 // stagger delay, counts only visible letters.
@@ -280,7 +280,7 @@ public partial class AboutTextRain : Control
         }
     }
 
-    private static List<string> WrapText(Font font, string text, int fontSize, float width)
+    private static List<string> WrapText(Font font, string text, int fontSize, int firstLineFontSize, float width)
     {
         var lines = new List<string>();
         foreach (var paragraph in text.Split('\n'))
@@ -296,7 +296,7 @@ public partial class AboutTextRain : Control
             foreach (var word in paragraph.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
                 var candidate = string.IsNullOrWhiteSpace(current) ? word : current + " " + word;
-                var measured = font.GetStringSize(candidate, HorizontalAlignment.Left, -1, fontSize).X;
+                var measured = font.GetStringSize(candidate, HorizontalAlignment.Left, -1, lines.Count == 0 ? firstLineFontSize : fontSize).X;
                 if (measured <= width)
                 {
                     current = candidate;

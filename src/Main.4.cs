@@ -558,6 +558,11 @@ public partial class Main : Control
 
 			lock (_scanStateLock)
 			{
+				// A reply older than the one already pending is dropped, so it cannot replace it.
+				if (requestId < _pendingSearchSuggestionRequestId)
+				{
+					return;
+				}
 				_pendingSearchSuggestions = suggestions;
 				_pendingSearchSuggestionRequestId = requestId;
 			}

@@ -407,9 +407,9 @@ public partial class Main : Control
 				string extractDir = Path.Combine(stageRoot, "extract");
 				byte[] zipBytes = await UpdateHttp.GetByteArrayAsync(downloadUrl);
 				await File.WriteAllBytesAsync(zipPath, zipBytes);
-				if (!string.IsNullOrWhiteSpace(manifest.Sha256) && !ValidateSha256(zipPath, manifest.Sha256))
+				if (string.IsNullOrWhiteSpace(manifest.Sha256) || !ValidateSha256(zipPath, manifest.Sha256))
 				{
-					throw new InvalidOperationException("Update package hash did not match manifest. Auto-update stopped.");
+					throw new InvalidOperationException("Update package hash was missing or did not match manifest. Auto-update stopped.");
 				}
 				if (Directory.Exists(extractDir))
 				{

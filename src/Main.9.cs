@@ -37,6 +37,8 @@ public partial class Main : Control
                 if (!actual)
                     throw new InvalidOperationException("Update checksum failed.");
             }
+            else
+                throw new InvalidOperationException("Update checksum missing.");
 
             var payloadFolder = Path.Combine(root, "package");
             ZipFile.ExtractToDirectory(zipPath, payloadFolder, true);

@@ -633,8 +633,9 @@ public partial class Main
 		// first one found is kept. The result is null when nothing contains the point.
 		foreach (var node in GetTree().GetNodesInGroup("layout_edit"))
 		{
-			// Hidden controls are skipped so a drag cannot grab something the user cannot see.
-			if (node is not Control control || !control.Visible)
+			// Hidden controls, and those in a hidden layer, are skipped so a drag cannot grab
+			// something the user cannot see.
+			if (node is not Control control || !control.IsVisibleInTree())
 			{
 				continue;
 			}

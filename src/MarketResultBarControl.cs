@@ -81,10 +81,11 @@ public partial class MarketResultBarControl : Control
             DrawRect(new Rect2(2, 2, size.X - 4, size.Y - 4), new Color(_cyan, 0.72f), false, 1);
         }
 
-        // The icon is a square half the row height, vertically centred from 25% to 75% of the
-        // height.
+        // The icon, when the row has one, is a square half the row height, vertically centred
+        // from 25% to 75% of the height.
         var iconWidth = size.Y * 0.5f;
-        DrawTextureRect(_icon, new Rect2(size.X * 0.022f, size.Y * 0.25f, iconWidth, iconWidth), false);
+        if (_icon != null)
+            DrawTextureRect(_icon, new Rect2(size.X * 0.022f, size.Y * 0.25f, iconWidth, iconWidth), false);
 
         DrawText(font, new Rect2(size.X * 0.142f, size.Y * 0.18f, size.X * 0.248f, size.Y * 0.28f), _item, _gold, 13, HorizontalAlignment.Left);
         if (!string.IsNullOrWhiteSpace(_identityLine))

@@ -126,13 +126,13 @@ public partial class SearchPriceTrendGraph : Control
     {
         DrawRect(new Rect2(Vector2.Zero, Size), new Color(0.002f, 0.006f, 0.007f, 0.28f));
         // The 0.1 tolerance keeps float rounding from dropping the last grid line at the right and
-        // bottom edges.
+        // bottom edges. The row step is at least one pixel, so a plot with no height still ends.
         for (float x = plot.Position.X; x <= plot.End.X + 0.1f; x += plot.Size.X / 6.0f)
         {
             DrawLine(new Vector2(x, plot.Position.Y), new Vector2(x, plot.End.Y), new Color(_cyan, 0.10f), 1.0f);
         }
 
-        for (float y = plot.Position.Y; y <= plot.End.Y + 0.1f; y += plot.Size.Y / 4.0f)
+        for (float y = plot.Position.Y; y <= plot.End.Y + 0.1f; y += Math.Max(1.0f, plot.Size.Y / 4.0f))
         {
             DrawLine(new Vector2(plot.Position.X, y), new Vector2(plot.End.X, y), new Color(_gold, 0.10f), 1.0f);
         }
@@ -240,9 +240,9 @@ public partial class MarketTickerControl : Control
         string text = $"   {_message}   ";
         // Width is held at least 1 so the modulo and the repeat loop always advance.
         float width = Math.Max(1.0f, font.GetStringSize(text, HorizontalAlignment.Left, -1, 10).X);
-        // The offset wraps over text width plus control width, so the text enters from the right
-        // edge and fully leaves before repeating.
-        float x = size.X - (_offset % (width + size.X));
+        // The text enters from the right edge; once the strip is filled, the offset wraps over one
+        // text width, so the copies below shift by a whole copy and the strip never empties.
+        float x = _offset < size.X ? size.X - _offset : -((_offset - size.X) % width);
         float y = size.Y * 0.5f + 3.6000001f;
 
         DrawLine(new Vector2(4, 1), new Vector2(size.X - 4, 1), new Color(_gold, 0.32f), 1.0f);

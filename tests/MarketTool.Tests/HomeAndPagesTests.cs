@@ -34,6 +34,7 @@ public class HomeAndPagesTests
         app.Run("key Enter", "click AboutTextRain");
         app.Frames(0.25);
         Assert.Contains("is KSS-classified market PvP intelligence", app.Session.Screen());
+        Assert.Contains("technology designed to give capsuleers", app.Session.Screen());
 
         for (var block = 2; block < 8; block++)
         {

@@ -105,10 +105,12 @@ public class UpdateTests
         Assert.Equal($"[powershell stand-in] arguments: -NoProfile -ExecutionPolicy Bypass -File {Path.Combine(staged, "apply_update.ps1")} | script exists", File.ReadAllLines(log).Single());
     }
 
-    [Fact]
-    public void AWrongChecksumStopsTheAutoUpdate()
+    [Theory]
+    [InlineData("00")]
+    [InlineData("")]
+    public void AWrongOrMissingChecksumStopsTheAutoUpdate(string sha256)
     {
-        using var site = UpdateSite("""{ "version": "0.3.0", "package": "package", "sha256": "00" }""");
+        using var site = UpdateSite($$"""{ "version": "0.3.0", "package": "package", "sha256": "{{sha256}}" }""");
         var app = new TestApp(site);
         app.Run("click AllowAutoUpdateCommand_HitTarget", "click EnterScanner_HitTarget");
         app.Until(() => app.Drawn("MarketStatusBar").StartsWith("SYS.STATUS: AUTO UPDATE FAILED // InvalidOperationException"));
