@@ -1,7 +1,5 @@
 using Godot;
 using System;
-using System.Linq;
-using System.Text.Json;
 
 public partial class SelectedSearchItemPanel : Control
 {

@@ -1,11 +1,4 @@
 using System;
-using System.Buffers.Binary;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Godot;
-using Microsoft.Data.Sqlite;
 
 /// <summary>
 /// Only the first seven values are required. The rest default, and RouteJumps starts at -1 rather

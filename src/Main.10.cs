@@ -1,5 +1,4 @@
 using Godot;
-using System.Linq;
 
 public partial class ButtonOutlineOverlay : Control
 {

@@ -1,10 +1,5 @@
 using Godot;
-using Microsoft.Data.Sqlite;
-using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Text.Json;
-using Environment = System.Environment;
 
 public partial class Main
 {

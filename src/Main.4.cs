@@ -1,11 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using System.Text.Json;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Security.Principal;
 using System.Threading.Tasks;
 
 public partial class Main : Control

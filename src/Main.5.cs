@@ -1,34 +1,12 @@
 using Godot;
-using System.Buffers;
 using System.Collections.Generic;
-using System.Formats.Asn1;
 using System;
 using System.IO;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text.Encodings;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Text.Unicode;
 using System.Threading.Tasks;
-using System.Threading.Channels;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.Marshalling;
-using System.Runtime.Loader;
-using System.Runtime.Versioning;
-using System.Runtime.Intrinsics;
-using System.Collections.Frozen;
-using System.Collections.Immutable;
-using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Data.Sqlite;
 
 [ScriptPath("res://scripts/Main.cs")]
 public partial class Main : Control

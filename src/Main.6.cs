@@ -1,7 +1,4 @@
 using Godot;
-using System;
-using System.Net.Http;
-using System.Text.Json;
 
 public partial class Main : Control
 {

@@ -1,5 +1,4 @@
 using System;
-using System.Net.Http;
 using Godot;
 
 public partial class Main : Control

@@ -1,15 +1,8 @@
 using System;
-using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
-using Microsoft.Data.Sqlite;
 
 public partial class Main : Control
 {

@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Security.Cryptography;
-using System.IO.Compression;
 using Godot;
-using Microsoft.Data.Sqlite;
 
 public partial class Main : Control
 {
