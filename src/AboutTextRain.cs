@@ -72,7 +72,7 @@ public partial class AboutTextRain : Control
     {
         if (@event is InputEventKey key && key.Pressed && !key.Echo)
         {
-            if ((Key)key.Keycode == Key.Enter || (Key)key.Keycode == Key.KpEnter || key.Keycode == Key.Space)
+            if (key.Keycode == Key.Enter || key.Keycode == Key.KpEnter || key.Keycode == Key.Space)
             {
                 Advance();
                 GetViewport().SetInputAsHandled();
@@ -95,9 +95,6 @@ public partial class AboutTextRain : Control
         if (size.X < 20 || size.Y < 20) return;
 
         var font = ThemeDB.FallbackFont;
-        var text = CurrentText();
-        // This value is computed but nothing in _Draw reads it.
-        var t = Mathf.Clamp(_elapsed / Math.Max(1.4f, 1.0f + text.Length * 0.006f), 0f, 1f);
 
         DrawRect(new Rect2(Vector2.Zero, size), new Color(0, 0, 0, 0.1f));
         DrawAmbientRain(font);

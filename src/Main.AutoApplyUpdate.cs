@@ -26,8 +26,7 @@ public partial class Main : Control
 
             if (!string.IsNullOrWhiteSpace(manifest.Sha256))
             {
-                var actual = ValidateSha256(zipPath, manifest.Sha256);
-                if (!actual)
+                if (!ValidateSha256(zipPath, manifest.Sha256))
                     throw new InvalidOperationException("Update checksum failed.");
             }
             else

@@ -97,10 +97,10 @@ public partial class Main
 			{
 				// Bars are narrowed by the same 14 px as the list so they clear the vertical
 				// scrollbar.
-				var size2 = new Vector2(listRect.Size.X - 14, 76);
-				bar.CustomMinimumSize = size2;
-				bar.Size = size2;
-				LayoutMarketResultBar(bar, i, size2);
+				var barSize = new Vector2(listRect.Size.X - 14, 76);
+				bar.CustomMinimumSize = barSize;
+				bar.Size = barSize;
+				LayoutMarketResultBar(bar, i, barSize);
 			}
 		}
 	}
@@ -209,20 +209,20 @@ public partial class Main
 			PlaceIn(panel, $"Header_{col}", new Rect2(x, 54, w, 38));
 			x += w;
 		}
-		var rows = 98.0f;
+		var rowsTop = 98.0f;
 		var rowH = 44.0f;
 		// The grid always has 8 visible rows starting at y = 98, each 44 px tall. Cells are inset
 		// 4 px top and bottom, which leaves 36 px of content per row.
 		for (var row = 0; row < 8; row++)
 		{
-			PlaceIn(panel, $"OpportunityRowBg_{row}", new Rect2(10, rows + row * rowH, size.X - 20, rowH));
+			PlaceIn(panel, $"OpportunityRowBg_{row}", new Rect2(10, rowsTop + row * rowH, size.X - 20, rowH));
 			// The x position is reset per row so each row's cells line up under the header
 			// columns.
 			x = 14;
 			for (var col = 0; col < weights.Length; col++)
 			{
 				var w = totalW * weights[col];
-				PlaceIn(panel, $"Cell_{row}_{col}", new Rect2(x, rows + row * rowH + 4, w, rowH - 8));
+				PlaceIn(panel, $"Cell_{row}_{col}", new Rect2(x, rowsTop + row * rowH + 4, w, rowH - 8));
 				x += w;
 			}
 		}

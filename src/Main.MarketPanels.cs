@@ -201,7 +201,7 @@ public partial class Main
     _historyHubSelector.AddThemeFontSizeOverride("font_size",9);
     // Falls back to a single hub when there is no live scanner, so the selector always has at
     // least one entry and metadata index 0 exists.
-    IReadOnlyList<MarketHub> hubs=_liveScanner?.MarketHubs??new[]{new MarketHub(10000002,"The Forge")};
+    IReadOnlyList<MarketHub> hubs=_liveScanner?.MarketHubs??new[]{new MarketHub(EsiMarketScanner.FORGE_REGION_ID,"The Forge")};
     for(int i=0;i<hubs.Count;i++)
     {
       // Item id and metadata slot both use i, which holds only while the selector starts empty;

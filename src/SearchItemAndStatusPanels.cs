@@ -44,7 +44,7 @@ public partial class SelectedSearchItemPanel : Control
 
 		DrawFitted(font, _order.ItemName, new Rect2(textX, Size.Y * 0.06f, textWidth, 18), _paper, 13, 8);
 		DrawFitted(font, "TOP BUY ORDER", new Rect2(textX, Size.Y * 0.245f, textWidth, 12), _gold, 8, 6);
-		DrawFitted(font, FormatIskLocal(_order.Price) ?? "", new Rect2(textX, Size.Y * 0.33f, textWidth, 17), _paper, 13, 8);
+		DrawFitted(font, FormatIskLocal(_order.Price), new Rect2(textX, Size.Y * 0.33f, textWidth, 17), _paper, 13, 8);
 		DrawFitted(font, "QUANTITY", new Rect2(textX, Size.Y * 0.475f, textWidth, 12), _gold, 8, 6);
 		DrawFitted(font, $"{_order.Quantity:N0}", new Rect2(textX, Size.Y * 0.565f, textWidth, 17), _paper, 11, 7);
 	}

@@ -98,16 +98,16 @@ public partial class SearchPriceTrendGraph : Control
             float volumeHeight = (float)(point.Volume / maxVolume) * Math.Min(18.0f, plot.Size.Y * 0.26f);
             DrawRect(new Rect2(x - 1, plot.End.Y - volumeHeight, 2, volumeHeight), new Color(_cyan, 0.16f));
 
-            Vector2 point2 = new Vector2(x, y);
+            Vector2 linePoint = new Vector2(x, y);
             if (previous.HasValue)
             {
                 // The wide translucent line two pixels lower acts as a shadow and is drawn first
                 // so the solid line sits on top.
-                DrawLine(previous.Value + new Vector2(0, 2), point2 + new Vector2(0, 2), new Color(_gold, 0.2f), 4.0f, true);
-                DrawLine(previous.Value, point2, _gold, 2.0f, true);
+                DrawLine(previous.Value + new Vector2(0, 2), linePoint + new Vector2(0, 2), new Color(_gold, 0.2f), 4.0f, true);
+                DrawLine(previous.Value, linePoint, _gold, 2.0f, true);
             }
 
-            previous = point2;
+            previous = linePoint;
         }
 
         MarketHistoryPoint last = _points[^1];
@@ -243,7 +243,7 @@ public partial class MarketTickerControl : Control
         // The text enters from the right edge; once the strip is filled, the offset wraps over one
         // text width, so the copies below shift by a whole copy and the strip never empties.
         float x = _offset < size.X ? size.X - _offset : -((_offset - size.X) % width);
-        float y = size.Y * 0.5f + 3.6000001f;
+        float y = size.Y * 0.5f + 10 * 0.36f;
 
         DrawLine(new Vector2(4, 1), new Vector2(size.X - 4, 1), new Color(_gold, 0.32f), 1.0f);
         DrawLine(new Vector2(4, size.Y - 2), new Vector2(size.X - 4, size.Y - 2), new Color(_cyan, 0.18f), 1.0f);
